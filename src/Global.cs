@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+
+namespace BelneLia.AspenUFS
+{
+    internal class Global
+    {
+        internal static void LogDb(string msg)
+        {            
+#if Logging
+#else
+            return;
+#endif
+            string belneLiaDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "AspenUFSDb.txt");
+            if (!System.IO.File.Exists(belneLiaDir))
+            {
+                return;
+            }
+            string msgToLog = string.Format("[{0}] {1}\r\n", DateTime.Now, msg);
+            try
+            {
+                System.IO.File.AppendAllText(belneLiaDir, msgToLog);
+            }
+            catch
+            {
+            }
+        }
+    }
+}
