@@ -21,7 +21,10 @@ namespace BelneLia.AspenUFS
                 {
                     return false;
                 }
-                return new X509Chain().Build(certificate);
+                using (var chain = new X509Chain())
+                {
+                    return chain.Build(certificate);
+                }
             }
             catch
             {
