@@ -37,9 +37,10 @@ namespace BelneLia.AspenUFS
                 aes.Key = key;
                 aes.IV = iv;
                 using (var stream = new MemoryStream())
+                using (var encryptor = aes.CreateEncryptor())
+                using (var crypto = new CryptoStream(stream,
+                        encryptor, CryptoStreamMode.Write))
                 {
-                    var crypto = new CryptoStream(stream,
-                        aes.CreateEncryptor(), CryptoStreamMode.Write);
                     crypto.Write(dataToEncrypt, 0, dataToEncrypt.Length);
                     // Writes the final padded block. Without this the output would be missing its
                     // last block, so a 20-byte input would come out as 16 bytes instead of 32.
@@ -63,9 +64,12 @@ namespace BelneLia.AspenUFS
                 aes.Key = key; //The key you used
                 aes.IV = IV; //The IV you used
                 using (var stream = new MemoryStream())
+                using (var decryptor = aes.CreateDecryptor())
                 {
+                    // Left undisposed: its Dispose would retry a final block that failed below and
+                    // throw where the catch lets the failure pass.
                     var crypto = new CryptoStream(stream,
-                        aes.CreateDecryptor(), CryptoStreamMode.Write);
+                        decryptor, CryptoStreamMode.Write);
                     //This part is where the decryption actually happens.
                     //When data is written to the stream, crypto stream will automatically decrypt it with the settings given. But it only allows you to write.
                     crypto.Write(dataToDecrypt, 0, dataToDecrypt.Length);

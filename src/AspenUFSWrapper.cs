@@ -133,11 +133,11 @@ namespace BelneLia.AspenUFS
 
             try
             {
-                // A load failure here returns null and leaves ErrMsg empty.
                 assemToReturn = Assembly.LoadFile(assemblyFile);
             }
-            catch
+            catch (Exception exX)
             {
+                ErrMsg = string.Format("Error loading Aspen signed assembly: {0}", exX.Message);
             }
 
             return assemToReturn;
