@@ -186,7 +186,7 @@ namespace BelneLia.AspenUFS
                 byte[] first = FirstName();
                 byte[] last = LastName();
 
-                aesEncryption.Decrypt(ufsData, first, last);
+                ufsData = aesEncryption.Decrypt(ufsData, first, last);
 
                 _assemUFS = Assembly.Load(ufsData);
 
