@@ -11,15 +11,15 @@ namespace BelneLia.AspenUFS
 #else
             return;
 #endif
-            string belneLiaDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "AspenUFSDb.txt");
-            if (!System.IO.File.Exists(belneLiaDir))
+            string logFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "AspenUFSDb.txt");
+            if (!System.IO.File.Exists(logFile))
             {
                 return;
             }
             string msgToLog = string.Format("[{0}] {1}\r\n", DateTime.Now, msg);
             try
             {
-                System.IO.File.AppendAllText(belneLiaDir, msgToLog);
+                System.IO.File.AppendAllText(logFile, msgToLog);
             }
             catch
             {
