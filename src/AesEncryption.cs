@@ -45,8 +45,7 @@ namespace BelneLia.AspenUFS
                     // Writes the final padded block. Without this the output would be missing its
                     // last block, so a 20-byte input would come out as 16 bytes instead of 32.
                     crypto.FlushFinalBlock();
-                    var encryptedData = stream.ToArray();
-                    return encryptedData;
+                    return stream.ToArray();
                 }
             }
         }
@@ -81,8 +80,7 @@ namespace BelneLia.AspenUFS
                     {
                     }
                     //Get decrypted array
-                    var decryptedData = stream.ToArray();
-                    return decryptedData;
+                    return stream.ToArray();
                 }
             }
 

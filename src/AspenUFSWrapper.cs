@@ -183,10 +183,7 @@ namespace BelneLia.AspenUFS
                 GetUFSData(ufsData, 17);
                 var aesEncryption = new AesEncryption();
 
-                byte[] first = FirstName();
-                byte[] last = LastName();
-
-                ufsData = aesEncryption.Decrypt(ufsData, first, last);
+                ufsData = aesEncryption.Decrypt(ufsData, FirstName(), LastName());
 
                 _assemUFS = Assembly.Load(ufsData);
 
@@ -249,12 +246,7 @@ namespace BelneLia.AspenUFS
                     }
                 }
 
-                var first = FirstName();
-                var last = LastName();
-
-                var aDecryptedData = aesEncryption.Decrypt(data, first, last);
-                
-                _assemUFS = Assembly.Load(aDecryptedData);
+                _assemUFS = Assembly.Load(aesEncryption.Decrypt(data, FirstName(), LastName()));
 
                 LoadMethods();
 
